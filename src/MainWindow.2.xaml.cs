@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using PDFX.Renderers;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -292,7 +291,7 @@ public partial class MainWindow : Window
             ClearHistory_Click(this, new RoutedEventArgs()); RememberPosition();
             if (_settings.Value.Recent.Count != 0) throw new Exception("Clear history failed.");
             var large = Path.Combine(verificationDirectory, "large.pdf");
-            SmokeTests.CreateLargeFixture(large, outline: true);
+            SmokeTests.CreateLargeFixture(large, chapters: true);
             await OpenFileAsync(large);
             UpdateLayout();
             Navigate(299, 0); UpdateLayout(); await RenderVisibleAsync();

@@ -70,6 +70,25 @@ internal static class PageTurnFeedback {
 
 public sealed class PageView : Grid
 {
+	public PageView(PdfDocument document, int index)
+	{
+		_document = document;
+		Index = index;
+		_image = new Image { Stretch = Stretch.Fill };
+		_search = new Canvas { IsHitTestVisible = false };
+		_selection = new Canvas { IsHitTestVisible = false };
+		Children.Add(_image);
+		Children.Add(_search);
+		Children.Add(_selection);
+		Background = Brushes.White;
+		SizeChanged += OnSizeChanged;
+		MouseLeave += OnMouseLeave;
+		MouseLeftButtonDown += OnMouseLeftButtonDown;
+		MouseMove += OnMouseMove;
+		MouseLeftButtonUp += OnMouseLeftButtonUp;
+		Cursor = document.CanCopy ? Cursors.IBeam : Cursors.Arrow;
+	}
+
 	public void SetLinks(IReadOnlyList<PdfLink> links)
 	{
 		_links = links;

@@ -224,8 +224,7 @@ sealed class BookSpread : Grid
         RenderTargetBitmap face = new((int)Math.Ceiling(_leafWidth), (int)Math.Ceiling(_leafHeight), 96, 96, PixelFormats.Pbgra32);
         BitmapSource source = PageView.RotateImage(_document.Render(
             _direction > 0 ? _first + _pages.Length - 1 : _first,
-            Math.Clamp((int)Math.Ceiling(_dragPage.ActualWidth), 200, 2000),
-            applyFilter: true), _dragPage.Rotation);
+            Math.Clamp((int)Math.Ceiling(_dragPage.ActualWidth), 200, 2000)), _dragPage.Rotation);
         DrawingVisual faceVisual = new();
         using (DrawingContext dc = faceVisual.RenderOpen())
         {
@@ -283,7 +282,7 @@ sealed class BookSpread : Grid
         {
             if (back >= 0 && back < _document.PageCount)
             {
-                BitmapSource reverse = await Task.Run(() => _document.Render(back, width, applyFilter: true));
+                BitmapSource reverse = await Task.Run(() => _document.Render(back, width));
                 if (!IsTurning || generation != _generation) return;
                 ImageBrush brush = new(ShadePaper(PageView.RotateImage(reverse, _dragPage!.Rotation), _direction < 0))
                 {
@@ -294,7 +293,7 @@ sealed class BookSpread : Grid
 
             if (underneath >= 0 && underneath < _document.PageCount)
             {
-                BitmapSource under = await Task.Run(() => _document.Render(underneath, width, applyFilter: true));
+                BitmapSource under = await Task.Run(() => _document.Render(underneath, width));
                 if (!IsTurning || generation != _generation) return;
                 _under.Source = PageView.RotateImage(under, _dragPage!.Rotation);
             }

@@ -62,7 +62,7 @@ static class DocumentLoader
             await Task.WhenAll(stdout, stderr);
             if (process.ExitCode != 0 || !File.Exists(output))
                 throw new IOException("The Word document could not be converted. It may be damaged, password-protected, or blocked by the installed converter. Open it in Word or LibreOffice and save it as a PDF.", File.Exists(output + ".error.txt") ? new IOException(File.ReadAllText(output + ".error.txt")) : null);
-            return await Task.Run(() => new PdfDocument(output, displayPath: path));
+            return await Task.Run(() => new PdfDocument(output, sourcePath: path));
         }
         catch (System.ComponentModel.Win32Exception exception)
         {

@@ -7,6 +7,14 @@ namespace PDFX;
 public sealed partial class PdfOpenException(uint pdfiumError) : Exception(PdfErrorMessage(pdfiumError))
 {
     public uint Code { get; } = pdfiumError;
+
+    // pdfium's FPDF_GetLastError codes, as the keys App.DocumentFailureMessage reads.
+    private static string PdfErrorMessage(uint error) => error switch
+    {
+        4 => "password",
+        3 or 6 => "damaged",
+        _ => "unreadable"
+    };
 }
 
 public record TextRange(string Text, IReadOnlyList<Rect> Rectangles);

@@ -31,7 +31,7 @@ internal sealed class DocumentInfoWindow : Window
         else Close();
     }
 
-    internal DocumentInfoWindow(Window owner, PdfDocument document, int page, int rotation)
+    internal DocumentInfoWindow(Window owner, PdfDocument document, int page, int rotation = 0)
     {
         Owner = owner;
         Title = "Document information · PDFX";

@@ -374,11 +374,11 @@ public sealed class PdfDocument : IDisposable
 	}
 }
 
-sealed class PdfPaginator(PdfDocument document, Rect drawableArea, int firstPage, int lastPage) : DocumentPaginator
+sealed class PdfPaginator(PdfDocument document, Size pageSize, Rect drawableArea, int firstPage, int lastPage) : DocumentPaginator
 {
 	public override bool IsPageCountValid => true;
 	public override int PageCount => lastPage - firstPage + 1;
-	public override Size PageSize { get; set; }
+	public override Size PageSize { get; set; } = pageSize;
 	public override IDocumentPaginatorSource Source => null!;
 	public override DocumentPage GetPage(int pageNumber)
 	{
