@@ -128,6 +128,7 @@ static class SmokeTests
             Check(document.HitTest(0, new Point(rectangle.X + rectangle.Width / 2, rectangle.Y + rectangle.Height / 2)) >= 0, "Text hit testing");
             var paginator = new PdfPaginator(document, new Size(816, 1056), new Rect(24, 24, 768, 1008), 1, 1);
             Check(paginator.PageCount == 1 && paginator.GetPage(0).Visual != null, "Print page range");
+            Check(paginator.GetPage(0).Size == new Size(816, 1056) && paginator.GetPage(1) == System.Windows.Documents.DocumentPage.Missing, "Print page size and range end");
             using (var cancel = new System.Threading.CancellationTokenSource())
             {
                 cancel.Cancel();
@@ -243,6 +244,16 @@ static class SmokeTests
         reloaded.Load();
         Check(reloaded.Value.Recent[0].LastOpenedAt == openedAt && reloaded.Value.Recent[0].SizeBytes == new FileInfo(invalidPath).Length, "Recent metadata persistence");
         Check(new RecentFile { Path = invalidPath }.LastOpenedAt == null, "Legacy history must not fabricate opening times");
+        reloaded.Remember(invalidPath.ToUpperInvariant(), 3, .4);
+        Check(reloaded.Value.Recent.Count(r => r.Path.Equals(invalidPath, StringComparison.OrdinalIgnoreCase)) == 1 && reloaded.Value.Recent[0].Page == 3, "Recent paths match case-insensitively");
+        reloaded.Value.Recent[0].LastOpenedAt = DateTime.Today.AddDays(-1).AddHours(9);
+        Check(reloaded.Value.Recent[0].Details.EndsWith(" · Yesterday 09:00"), "Recent opened yesterday");
+        File.WriteAllText(Path.Combine(folder, "settings.json"), "{ not json");
+        var damaged = new SettingsStore(true);
+        damaged.Load();
+        Check(damaged.Value.Theme == "System" && damaged.Value.Recent.Count == 0, "Unreadable settings fall back to defaults");
+        Check(App.DocumentFailureMessage(new PdfOpenException(4)).Contains("password") && App.DocumentFailureMessage(new PdfOpenException(6)).Contains("damaged")
+            && App.DocumentFailureMessage(new PdfOpenException(2)).StartsWith("Pdfix could not open"), "pdfium error messages");
         File.WriteAllText(Path.Combine(folder, "self-test-result.txt"), "PASS: rendering; page count; page sizes; bookmarks; permissions; search; text; hit testing; print pagination; cancellation; bounded cache; invalid files; settings persistence; RC4/AES password documents; permissions; rotated pages; image pages; non-Latin text; Unicode paths; 300-page mixed-size document.");
     }
 }
