@@ -229,8 +229,7 @@ public partial class MainWindow : Window
 			ResizeMode = ResizeMode.CanResize;
 			Left = _windowedBounds.Left; Top = _windowedBounds.Top; Width = _windowedBounds.Width; Height = _windowedBounds.Height;
              WindowState = _windowedState;
-			bool dark = ((SolidColorBrush)Application.Current.Resources["Bg"]).Color.R < 128;
-            WindowTheme.Apply(this, dark);
+            WindowTheme.Apply(this, PaletteIsDark);
 		}
 		UpdateCaption();
 		WindowTheme.RoundCorners(this);

@@ -67,15 +67,11 @@ public sealed class HugeIcon : FrameworkElement
             return;
         }
 
-        Geometry? source;
-        lock (Geometries)
+        if (!Geometries.TryGetValue(name, out Geometry? source))
         {
-            if (!Geometries.TryGetValue(name, out source))
-            {
-                source = Geometry.Parse(data);
-                source.Freeze();
-                Geometries[name] = source;
-            }
+            source = Geometry.Parse(data);
+            source.Freeze();
+            Geometries[name] = source;
         }
 
         Geometry geometry = source.Clone();
