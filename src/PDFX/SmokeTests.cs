@@ -247,12 +247,12 @@ static class SmokeTests
         reloaded.Remember(invalidPath.ToUpperInvariant(), 3, .4);
         Check(reloaded.Value.Recent.Count(r => r.Path.Equals(invalidPath, StringComparison.OrdinalIgnoreCase)) == 1 && reloaded.Value.Recent[0].Page == 3, "Recent paths match case-insensitively");
         reloaded.Value.Recent[0].LastOpenedAt = DateTime.Today.AddDays(-1).AddHours(9);
-        Check(reloaded.Value.Recent[0].Details.EndsWith(" · Yesterday 09:00"), "Recent opened yesterday");
+        Check(reloaded.Value.Recent[0].Details.EndsWith($" · Yesterday {DateTime.Today.AddDays(-1).AddHours(9):HH:mm}"), "Recent opened yesterday");
         File.WriteAllText(Path.Combine(folder, "settings.json"), "{ not json");
         var damaged = new SettingsStore(true);
         damaged.Load();
         Check(damaged.Value.Theme == "System" && damaged.Value.Recent.Count == 0, "Unreadable settings fall back to defaults");
-        Check(App.DocumentFailureMessage(new PdfOpenException(4)).Contains("password") && App.DocumentFailureMessage(new PdfOpenException(6)).Contains("damaged")
+        Check(App.DocumentFailureMessage(new PdfOpenException(4)).Contains("password") && App.DocumentFailureMessage(new PdfOpenException(6)).StartsWith("This PDF appears to be damaged")
             && App.DocumentFailureMessage(new PdfOpenException(2)).StartsWith("Pdfix could not open"), "pdfium error messages");
         File.WriteAllText(Path.Combine(folder, "self-test-result.txt"), "PASS: rendering; page count; page sizes; bookmarks; permissions; search; text; hit testing; print pagination; cancellation; bounded cache; invalid files; settings persistence; RC4/AES password documents; permissions; rotated pages; image pages; non-Latin text; Unicode paths; 300-page mixed-size document.");
     }
