@@ -140,7 +140,7 @@ public partial class MainWindow : Window
             if (InformationOverlay.Visibility != Visibility.Visible || InformationContent.Content is not FrameworkElement) throw new Exception("Inline information panel did not open.");
             if (FindVisual<ScrollViewer>(InformationContent) != null) throw new Exception("PDF information must not contain a scroll area.");
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
-            Capture(Path.Combine(verificationDirectory, "information-dark.png"));
+            Capture(Path.Combine(verificationDirectory, "information-inline-dark.png"));
             CloseInformation(); UpdateLayout();
             if (InformationOverlay.Visibility != Visibility.Collapsed || WindowState != informationOwnerState || InformationContent.Content != null) throw new Exception("Closing PDF information changed the main window state.");
             RotateView(-1); UpdateLayout();
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
             CloseSearch_Click(this, new RoutedEventArgs()); Navigate(1, 0); UpdateLayout(); RememberPosition();
             BusyOverlay.Visibility = Visibility.Visible; BusyLabel.Text = "Opening your document…"; UpdateLayout();
             await Task.Delay(1100);
-            Capture(Path.Combine(verificationDirectory, "loading-dark.png"));
+            Capture(Path.Combine(verificationDirectory, "loading-document-dark.png"));
             BusyOverlay.Visibility = Visibility.Collapsed;
             await OpenFileAsync(fixture);
             if (_fitMode != "custom" || ZoomLabel.Text != "50%") throw new Exception("PDFs must open at 50% zoom.");
