@@ -31,8 +31,8 @@ internal static class PageTurnFeedback {
 			drawing.PushOpacity(.8);
 			drawing.PushTransform(new ScaleTransform(.8571428571428571, .8571428571428571, 16, 16));
 			if (!closed) {
-				var r = new CroppedBitmap(new BitmapImage(new Uri("pack://application:,,,/Assets/BookHand.png")), new Int32Rect(38, 35, 119, 122));
-				drawing.PushOpacityMask(new ImageBrush(r));
+				var hand = new CroppedBitmap(new BitmapImage(new Uri("pack://application:,,,/Assets/BookHand.png")), new Int32Rect(38, 35, 119, 122));
+				drawing.PushOpacityMask(new ImageBrush(hand));
 				drawing.DrawRectangle(white ? Brushes.White : Brushes.Black, null, new(2, 2, 28, 28));
 				drawing.Pop();
 			}
@@ -137,7 +137,7 @@ public sealed class PageView : Grid
 		{
 			await _anchorTask;
 		}
-		catch (Exception ex) when (ex is ObjectDisposedException or global::System.IO.IOException)
+		catch (Exception ex) when (ex is ObjectDisposedException or IOException)
 		{
 		}
 		e.Handled = true;
@@ -167,8 +167,8 @@ public sealed class PageView : Grid
 		if (!_dragging)
 		{
 			PdfLink link = LinkAt(Normalize(e.GetPosition(this)));
-			Cursor = ((link != null) ? Cursors.Hand : (_document.CanCopy ? Cursors.IBeam : Cursors.Arrow));
-			ToolTip = link?.Url ?? ((link?.Page is int page) ? $"Go to page {page + 1}" : null);
+			Cursor = link != null ? Cursors.Hand : _document.CanCopy ? Cursors.IBeam : Cursors.Arrow;
+			ToolTip = link?.Url ?? (link?.Page is int page ? $"Go to page {page + 1}" : null);
 		}
 		if (_dragging && !_updating && _anchorTask is { IsCompleted: true })
 		{
@@ -223,8 +223,8 @@ public sealed class PageView : Grid
 			}
 			TextRange range = await Task.Run(() =>
 			{
-				int num = _document.HitTest(Index, point);
-				return (num < 0) ? null : _document.GetRange(Index, Math.Min(anchor, num), Math.Abs(num - anchor) + 1);
+				int focus = _document.HitTest(Index, point);
+				return focus < 0 ? null : _document.GetRange(Index, Math.Min(anchor, focus), Math.Abs(focus - anchor) + 1);
 			});
 			if (range == null)
 			{
@@ -236,7 +236,7 @@ public sealed class PageView : Grid
 			Paint();
 			TextSelected?.Invoke(SelectedText);
 		}
-		catch (Exception ex) when (ex is ObjectDisposedException or global::System.IO.IOException)
+		catch (Exception ex) when (ex is ObjectDisposedException or IOException)
 		{
 		}
 	}
@@ -284,23 +284,23 @@ public sealed class PageView : Grid
 		{
 			bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Bgra32, null, 0.0);
 		}
-		int num = Math.Clamp((int)(point.X / ActualWidth * bitmapSource.PixelWidth), 0, bitmapSource.PixelWidth - 1);
-		int num2 = Math.Clamp((int)(point.Y / ActualHeight * bitmapSource.PixelHeight), 0, bitmapSource.PixelHeight - 1);
-		int num3 = Math.Min(5, bitmapSource.PixelWidth - num);
-		int num4 = Math.Min(5, bitmapSource.PixelHeight - num2);
-		byte[] array = new byte[num3 * num4 * 4];
-		bitmapSource.CopyPixels(new Int32Rect(num, num2, num3, num4), array, num3 * 4, 0);
-		double num5 = 0.0;
-		for (int i = 0; i < array.Length; i += 4)
+		int x = Math.Clamp((int)(point.X / ActualWidth * bitmapSource.PixelWidth), 0, bitmapSource.PixelWidth - 1);
+		int y = Math.Clamp((int)(point.Y / ActualHeight * bitmapSource.PixelHeight), 0, bitmapSource.PixelHeight - 1);
+		int width = Math.Min(5, bitmapSource.PixelWidth - x);
+		int height = Math.Min(5, bitmapSource.PixelHeight - y);
+		byte[] pixels = new byte[width * height * 4];
+		bitmapSource.CopyPixels(new Int32Rect(x, y, width, height), pixels, width * 4, 0);
+		double luminance = 0.0;
+		for (int i = 0; i < pixels.Length; i += 4)
 		{
-			num5 += 0.2126 * (double)array[i + 2] + 0.7152 * (double)array[i + 1] + 0.0722 * (double)array[i];
+			luminance += 0.2126 * pixels[i + 2] + 0.7152 * pixels[i + 1] + 0.0722 * pixels[i];
 		}
-		return num5 / (double)(num3 * num4) < 140.0;
+		return luminance / (width * height) < 140.0;
 	}
 
 	public void SetImage(BitmapSource? image)
 	{
-		_image.Source = ((image == null) ? null : RotateImage(image, Rotation));
+		_image.Source = image == null ? null : RotateImage(image, Rotation);
 		if (image == null)
 		{
 			_links = Array.Empty<PdfLink>();
@@ -353,8 +353,8 @@ public sealed class PageView : Grid
 
 	internal Point Normalize(Point p)
 	{
-		double x = Math.Clamp(p.X / Math.Max(1.0, base.ActualWidth), 0.0, 1.0);
-		double y = Math.Clamp(p.Y / Math.Max(1.0, base.ActualHeight), 0.0, 1.0);
+		double x = Math.Clamp(p.X / Math.Max(1.0, ActualWidth), 0.0, 1.0);
+		double y = Math.Clamp(p.Y / Math.Max(1.0, ActualHeight), 0.0, 1.0);
 		return Rotation switch
 		{
 			1 => new Point(y, 1.0 - x),
