@@ -17,7 +17,7 @@ public sealed class PdfDocument : IDisposable
 	GCHandle _memory;
 	int _linkCount;
 	long _cacheBytes;
-	public const long CacheLimit = 100663296L;
+	public const long CacheLimit = 96L * 1024 * 1024;
 	readonly Dictionary<(int Page, int Width), BitmapSource> _cache = [];
 	readonly Queue<(int Page, int Width)> _cacheOrder = [];
 	readonly Dictionary<int, IReadOnlyList<PdfLink>> _links = [];
@@ -67,11 +67,11 @@ public sealed class PdfDocument : IDisposable
 				var metadata = new Dictionary<string, string>();
 				foreach (string tag in new[] { "Title", "Author", "Subject", "Creator", "Producer" })
 				{
-					uint bytes2 = PdfNative.FPDF_GetMetaText(_document, tag, null, 0);
-					if (bytes2 is >= 2 and <= 65536 && bytes2 % 2 == 0)
+					uint length = PdfNative.FPDF_GetMetaText(_document, tag, null, 0);
+					if (length is >= 2 and <= 65536 && length % 2 == 0)
 					{
-						var value = new byte[(int)bytes2];
-						if (PdfNative.FPDF_GetMetaText(_document, tag, value, bytes2) == bytes2)
+						var value = new byte[length];
+						if (PdfNative.FPDF_GetMetaText(_document, tag, value, length) == length)
 						{
 							string text = Encoding.Unicode.GetString(value).TrimEnd('\0').Trim();
 							if (text != "")
@@ -143,7 +143,7 @@ public sealed class PdfDocument : IDisposable
 			nint dest = PdfNative.FPDFBookmark_GetDest(_document, item);
 			if (dest == 0)
 			{
-				dest = PdfNative.FPDFBookmark_GetAction(item) is var action && dest == 0 ? PdfNative.FPDFAction_GetDest(_document, action) : 0;
+				dest = PdfNative.FPDFAction_GetDest(_document, PdfNative.FPDFBookmark_GetAction(item));
 			}
 			int page = dest == 0 ? -1 : PdfNative.FPDFDest_GetDestPageIndex(_document, dest);
 			Bookmarks.Add(new PdfBookmark(new string(' ', depth * 3) + title, page, depth));
@@ -187,7 +187,7 @@ public sealed class PdfDocument : IDisposable
 					else if (type == 3u)
 					{
 						uint bytes = PdfNative.FPDFAction_GetURIPath(_document, action, null, 0); if (bytes < 2 || bytes > 65_536) continue;
-						var value = new byte[(int)bytes];
+						var value = new byte[bytes];
 						if (PdfNative.FPDFAction_GetURIPath(_document, action, value, bytes) != bytes) continue;
 						string text;
 						try { text = new UTF8Encoding(false, true).GetString(value).TrimEnd('\0'); }
