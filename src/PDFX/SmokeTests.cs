@@ -88,9 +88,9 @@ static class SmokeTests
         int infoObject=objects.Count+1; objects.Add("<< /Title (PDFX verification) /Author (Test author) /Producer (PDFX tests) >>");
         var bytes=new System.Text.StringBuilder("%PDF-1.4\n"); var offsets=new List<int>();
         for(int i=0;i<objects.Count;i++){offsets.Add(bytes.Length);bytes.Append($"{i+1} 0 obj\n{objects[i]}\nendobj\n");}
-        int x=bytes.Length;bytes.Append($"xref\n0 {objects.Count+1}\n0000000000 65535 f \n");
+        int xref=bytes.Length;bytes.Append($"xref\n0 {objects.Count+1}\n0000000000 65535 f \n");
         foreach(int offset in offsets)bytes.Append($"{offset:D10} 00000 n \n");
-        bytes.Append($"trailer\n<< /Size {objects.Count+1} /Root 1 0 R /Info {infoObject} 0 R >>\nstartxref\n{x}\n%%EOF\n");
+        bytes.Append($"trailer\n<< /Size {objects.Count+1} /Root 1 0 R /Info {infoObject} 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         File.WriteAllText(path, bytes.ToString(), System.Text.Encoding.ASCII);
     }
 
@@ -138,7 +138,7 @@ static class SmokeTests
                 Check(cancelled, "Search cancellation");
                 Check(document.Search("not-present", System.Threading.CancellationToken.None).Count == 0, "No matches");
                 for (int i = 1400; i < 3500; i += 400) document.Render(0, i, true);
-                Check(document.CachedBytes <= 96L * 1024 * 1024, "Bounded bitmap cache");
+                Check(document.CachedBytes <= PdfDocument.CacheLimit, "Bounded bitmap cache");
             }
         }
         var fixtures = Path.Combine(AppContext.BaseDirectory, "test-fixtures");
