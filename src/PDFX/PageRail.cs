@@ -120,7 +120,7 @@ public sealed class PageRail : FrameworkElement
         page = Math.Clamp(page, 0, Math.Max(0, _count - 1));
         if (_current == page) return;
         _current = page;
-        // E2 — document page changes (from scroll or from this rail) slide the big indicator.
+        // Document page changes (from scroll or from this rail) slide the big indicator.
         Animate(IndicatorProperty, _count <= 1 ? 0 : (double)page / (_count - 1), 130);
     }
 
@@ -163,7 +163,7 @@ public sealed class PageRail : FrameworkElement
         {
             BeginAnimation(HoverPositionProperty, null);
             SetValue(HoverPositionProperty, boundedY);
-            Animate(HoverStrengthProperty, 1, 260, spring: true); // E1 spring bloom
+            Animate(HoverStrengthProperty, 1, 260, spring: true); // spring bloom
         }
         else if (Math.Abs(HoverPosition - boundedY) > .5) Animate(HoverPositionProperty, boundedY, 180, spring: true);
         var index = ChapterAt(y);
@@ -235,7 +235,7 @@ public sealed class PageRail : FrameworkElement
         int PageToTick(int page) => Math.Clamp((int)Math.Round((YForPage(page) - 8) / spacing), 0, count - 1);
         double Snap(double y) => (Math.Round(y * dpi - .5) + .5) / dpi;
         var visibleSectionTicks = _sections.Select(section => PageToTick(section.Page)).ToHashSet();
-        // E1 — the magnification dock: the tick of the hovered chapter swells
+        // The magnification dock: the tick of the hovered chapter swells
         // with the hover strength, and its neighbours swell toward the pointer
         // with a smooth lens falloff.
         var hovered = _hovered < 0 ? -1 : PageToTick(_sections[_hovered].Page);
@@ -243,7 +243,7 @@ public sealed class PageRail : FrameworkElement
         for (int i = 0; i < count; i++)
         {
             double y = Snap(8 + i * spacing);
-            if (Math.Abs(y - indicatorY) < 4.1) continue; // E2 — the active tick is the accent indicator itself
+            if (Math.Abs(y - indicatorY) < 4.1) continue; // the active tick is the accent indicator itself
             if (i == hovered)
             {
                 double hoverLength = 14 + 8 * Math.Clamp(HoverStrength, 0, 1.15);
@@ -253,14 +253,14 @@ public sealed class PageRail : FrameworkElement
                 continue;
             }
             double lens = Math.Exp(-Math.Pow((y - HoverPosition) / 25, 2)) * HoverStrength;
-            double length2 = visibleSectionTicks.Contains(i)
+            double tickLength = visibleSectionTicks.Contains(i)
                 ? 14
                 : (i % 5 == 0 ? 8 : 4) + lens * 6;
             dc.PushOpacity(visibleSectionTicks.Contains(i) ? .65 : .4 + lens * .25);
-            dc.DrawLine(muted, new(4, y), new(4 + length2, y));
+            dc.DrawLine(muted, new(4, y), new(4 + tickLength, y));
             dc.Pop();
         }
-        // E2 — the accent current-page bar, eased toward the scroll position.
+        // The accent current-page bar, eased toward the scroll position.
         dc.DrawLine(accent, new(4, indicatorY), new(16, indicatorY));
         if (Horizontal) dc.Pop();
     }
