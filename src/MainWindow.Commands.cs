@@ -327,9 +327,9 @@ public partial class MainWindow : Window
 			return;
 		}
 		// The focused page rail handles its own plain keys.
-		if ((object)Keyboard.FocusedElement == SectionRail && Keyboard.Modifiers == 0) return;
+		if (Keyboard.FocusedElement == SectionRail && Keyboard.Modifiers == 0) return;
 		// The focused zoom slider keeps its own plain keys.
-		if (ZoomPopup.IsOpen && (object)Keyboard.FocusedElement == ZoomSlider
+		if (ZoomPopup.IsOpen && Keyboard.FocusedElement == ZoomSlider
 			&& Keyboard.Modifiers == 0) return;
 		// Escape leaves fullscreen.
 		if (e.Key == Key.Escape && _fullscreen)
