@@ -198,9 +198,9 @@ sealed class BookSpread : Grid
     {
         if (ActualWidth <= 0 || point.Y < 0 || point.Y > ActualHeight) return 0;
         double outer = Math.Max(28, _pages[^1].ActualWidth * 0.125);
-        double oldOuter = Math.Max(28, _pages[0].ActualWidth * 0.125);
+        double leftOuter = Math.Max(28, _pages[0].ActualWidth * 0.125);
         if (point.X >= ActualWidth - outer && point.X <= ActualWidth && _first + _pages.Length < _document.PageCount) return 1;
-        if (point.X >= 0 && point.X <= oldOuter && _first > 0) return -1;
+        if (point.X >= 0 && point.X <= leftOuter && _first > 0) return -1;
         return 0;
     }
 
